@@ -15,7 +15,7 @@ internal static class Stub {
     private static int Main(string[] args) {
         string dir = AppDomain.CurrentDomain.BaseDirectory;
         string java = Path.Combine(dir, @"jre\bin\javaw.exe");
-        string jar = Path.Combine(dir, "QuadeTix.jar");
+        string jar = Path.Combine(dir, "CrownPS.jar");
 
         bool noUpdate = Array.Exists(args, a => a.Equals("--no-self-update", StringComparison.OrdinalIgnoreCase));
         if (!noUpdate) {
@@ -52,7 +52,7 @@ internal static class Stub {
     private static void SelfUpdate(string dir, string jar) {
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         string manifest;
-        using (var wc = new TimeoutWebClient(5000)) manifest = wc.DownloadString(ManifestUrl);
+        using (var wc = new TimeoutWebClient(5000)) manifest = wc.DownloadString(Environment.GetEnvironmentVariable("QUADETIX_MANIFEST_URL") ?? ManifestUrl);
         // tiny JSON: read the two fields with a regex, no extra deps
         string want = Field(manifest, "sha256").ToLowerInvariant();
         string url = Field(manifest, "url");

@@ -76,9 +76,7 @@ internal static class Setup {
 				// GetFullPath resolves ".." segments, so an entry such as "../x" lands outside
 				// AppDir and is skipped by the next check.
 				string target = Path.GetFullPath(Path.Combine(AppDir, entry.FullName));
-				// AppDir has no trailing separator, so a sibling folder whose name starts with
-				// "CrownPS" would also pass this prefix test.
-				if (!target.StartsWith(AppDir, StringComparison.OrdinalIgnoreCase)) continue;
+				if (!target.StartsWith(AppDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
 				if (entry.FullName.EndsWith("/")) Directory.CreateDirectory(target);
 				else {
 					Directory.CreateDirectory(Path.GetDirectoryName(target));
