@@ -22,7 +22,7 @@ started() {
 # and returns the program's exit code
 start() { timeout 60 mono "$@" & P=$!; }
 close() {
-    local w; w=$(timeout 30 xdotool search --sync --name "$1" | head -1)
+    local w; w=$(timeout 30 xdotool search --sync --onlyvisible --name "$1" | head -1)
     [ -n "$w" ] || { echo "  no window '$1'"; kill $P; return 99; }
     xdotool windowfocus --sync "$w" key "$2"; wait $P
 }
@@ -108,7 +108,7 @@ setup_waits_for_game() {
 
 setup_window() {
     start "$SETUP"
-    timeout 30 xdotool search --sync --name '^CrownPS Setup$' > /dev/null
+    timeout 30 xdotool search --sync --onlyvisible --name '^CrownPS Setup$' > /dev/null
     close '^CrownPS$' Return || true # the box that ends the install here: the shortcut step needs Windows
     for f in CrownPS.exe CrownPS.jar jre/bin/javaw.exe; do [ -f "$T/$A/$f" ]; done
 }
