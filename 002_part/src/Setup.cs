@@ -124,7 +124,7 @@ internal static class Setup {
 					// Only processes started from AppDir count, so an unrelated java or javaw
 					// elsewhere does not block setup.
 					if (file.StartsWith(AppDir, StringComparison.OrdinalIgnoreCase)) return true;
-				} catch (Exception) {}
+				} catch (Exception) {} finally { p.Dispose(); }
 			}
 		}
 		return false;
