@@ -117,17 +117,18 @@ internal static class Setup {
 	}
 
 	static bool GameRunning() {
+		bool running = false;
 		foreach (string name in new[] {"CrownPS", "javaw", "java"}) {
 			foreach (Process p in Process.GetProcessesByName(name)) {
 				try {
 					string file = p.MainModule.FileName;
 					// Only processes started from AppDir count, so an unrelated java or javaw
 					// elsewhere does not block setup.
-					if (file.StartsWith(AppDir, StringComparison.OrdinalIgnoreCase)) return true;
+					if (file.StartsWith(AppDir, StringComparison.OrdinalIgnoreCase)) running = true;
 				} catch (Exception) {} finally { p.Dispose(); }
 			}
 		}
-		return false;
+		return running;
 	}
 
 	static void RemoveOrMoveAside(string path) {
