@@ -3,9 +3,9 @@
 # Run after the build, under an X server: xvfb-run -a bash tests/run.sh (see README.md)
 cd "$(dirname "$0")/.." || exit 1
 R=$PWD
-EXE=$R/001_part/bin/Release/net48/CrownPS.exe
+EXE=$R/Stub/bin/Release/net48/CrownPS.exe
 JAVAW=$R/stubs/javaw/bin/Release/net48/javaw.exe
-SETUP=$R/002_part/bin/Release/net48/Setup.exe
+SETUP=$R/Setup/bin/Release/net48/Setup.exe
 export MONO_IOMAP=all
 unset $(compgen -v XDG_)
 pass=0 fail=0
